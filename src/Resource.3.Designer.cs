@@ -6,7 +6,6 @@ namespace TelveVia.App.Droid {
 	/// <summary>
 	///  All resource entries.
 	/// </summary>
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.0.93")]
 	public partial class Resource {
 
 		/// <summary>Functional composite resource Ids</summary>

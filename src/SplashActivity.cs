@@ -6,6 +6,7 @@ using Android.Views;
 using System;
 using System.Diagnostics;
 using Android.Content;
+using Activity = Android.App.Activity;
 
 namespace TelveVia.App.Droid
 {

@@ -1,4 +1,3 @@
-using Android.Net.Wifi;
 using System.Threading.Tasks;
 using TelveVia.App.Interfaces;
 using Lannoto.ObjectModel.Models;
@@ -7,7 +6,6 @@ using Android.OS;
 using Android.Provider;
 using Android.Content;
 using Android.Runtime;
-using Java.Lang;
 using Android.App;
 using Xamarin.Essentials;
 
@@ -16,37 +14,43 @@ namespace TelveVia.App.Droid.Services
     public class ApplicationInfoService : IApplicationInfoService
     {
         /// <summary>
-        /// Returns fixed values and never awaits, so the task is always already complete.
+        /// Reads the name and version from the package and never awaits, so the task is always
+        /// already complete.
         /// </summary>
         public async Task<ApplicationInfo> GetApplicationInfo()
         {
+            var context = Application.Context;
             var result = new ApplicationInfo()
             {
-                ApplicationName = "test",
-                ApplicationVersion = new Version(1, 1, 1, 1)
+                ApplicationName = context.ApplicationInfo.LoadLabel(context.PackageManager),
+                ApplicationVersion = new Version(context.PackageManager.GetPackageInfo(context.PackageName, 0).VersionName)
             };
 
             return result;
         }
 
         /// <summary>
-        /// Only the OS type and version are read from the device; make, model, memory and
-        /// resolution are constants.
+        /// Reads make, model, Android id, total memory in MB and resolution from the device; OS type
+        /// and version come from the runtime.
         /// </summary>
         public async Task<DeviceInfo> GetDeviceInfo()
         {
             try
             {
+                var context = Application.Context;
+                var memoryInfo = new ActivityManager.MemoryInfo();
+                ((ActivityManager)context.GetSystemService(Context.ActivityService)).GetMemoryInfo(memoryInfo);
+                var displayMetrics = context.Resources.DisplayMetrics;
                 var result = new DeviceInfo()
                 {
-                    DeviceMake = "make",
-                    DeviceModel = "model",
-                    DeviceUniqueIdentifier = "",
-                    DeviceMemory = 95,
+                    DeviceMake = Build.Manufacturer,
+                    DeviceModel = Build.Model,
+                    DeviceUniqueIdentifier = Settings.Secure.GetString(context.ContentResolver, Settings.Secure.AndroidId),
+                    DeviceMemory = memoryInfo.TotalMem / (1024 * 1024),
                     OperatingSystemType = Environment.OSVersion.Platform.ToString(),
                     OperatingSystemVersion = Environment.OSVersion.Version,
-                    ResolutionWidth = 1412,
-                    ResolutionHeight = 125141
+                    ResolutionWidth = displayMetrics.WidthPixels,
+                    ResolutionHeight = displayMetrics.HeightPixels
                 };
 
                 return result;

@@ -12,8 +12,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace TelveVia.App.Droid.Services
 {
     /// <summary>
-    /// The Name fixes the Java class name; BluetoothQueueWorker finds the running service by its
-    /// class name, so a change here has to be checked there too.
+    /// The Name fixes the Java class name; BluetoothQueueWorker finds the running service by that
+    /// name, as Android reports it.
     /// </summary>
     [Service(Exported = false, Name = "com.link.lannototracking.BluetoothForegroundService")]
 

@@ -30,9 +30,9 @@ namespace TelveVia.App.Droid.Services
                 // versions, which is enough for this check.
                 foreach (var service in activityManager.GetRunningServices(int.MaxValue))
                 {
-                    // Compares with the managed FullName, so it matches only when that equals the
-                    // Java Name declared on the service.
-                    if (service.Service.ClassName.Equals(typeof(BluetoothForegroundService).FullName))
+                    // Android reports the Java name declared on the service, which the intent's
+                    // component carries.
+                    if (service.Service.ClassName.Equals(intent.Component.ClassName))
                     {
                         // service already running
                         return Result.InvokeSuccess();

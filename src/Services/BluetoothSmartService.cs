@@ -16,7 +16,6 @@ using Android.Runtime;
 using TelveVia.App.Droid.BroadcastReceivers;
 using TelveVia.App.Interfaces;
 using TelveVia.App.Models;
-using TelveVia.App.ViewModels;
 using Xamarin.Forms;
 
      namespace TelveVia.App.Droid.Services

@@ -2,7 +2,6 @@ using System;
 
 using Android.App;
 using Android.Content;
-using Android.Net;
 using Android.OS;
 
 using TelveVia.App.Interfaces;

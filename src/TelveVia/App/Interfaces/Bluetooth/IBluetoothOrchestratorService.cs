@@ -1,0 +1,7 @@
+namespace TelveVia.App.Interfaces.Bluetooth
+{
+    public interface IBluetoothOrchestratorService
+    {
+        void StopBeaconScanning();
+    }
+}

@@ -1,0 +1,9 @@
+namespace TelveVia.App.Interfaces
+{
+    public interface IBluetoothQueueHelperService
+    {
+        void StartService();
+
+        void StopService();
+    }
+}

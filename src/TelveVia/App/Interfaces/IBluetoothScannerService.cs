@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace TelveVia.App.Interfaces
+{
+    public interface IBluetoothScannerService
+    {
+        Task Scan();
+    }
+}

@@ -1,0 +1,7 @@
+namespace TelveVia.App.Interfaces
+{
+    public interface ISettingService
+    {
+        T GetSetting<T>(string key);
+    }
+}

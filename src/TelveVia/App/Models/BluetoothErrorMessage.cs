@@ -1,0 +1,7 @@
+namespace TelveVia.App.Models
+{
+    public class BluetoothErrorMessage
+    {
+        public string Message { get; set; }
+    }
+}
