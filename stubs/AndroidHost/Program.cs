@@ -1,5 +1,6 @@
-// The start on the Android stand-in: plays the phone. Boots the app from its build folder, places one nearby
-// advertiser per NAME,ADDRESS,RSSI,HEX argument, launches the MainLauncher activity and runs for N seconds.
+// Stand-in host program, the start: plays the phone for the app on the Android stand-in. Boots the app from its
+// build folder, places one nearby advertiser per NAME,ADDRESS,RSSI,HEX argument, launches the MainLauncher activity
+// and runs for N seconds.
 using System;
 using System.IO;
 using System.Reflection;

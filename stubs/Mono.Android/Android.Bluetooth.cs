@@ -9,14 +9,14 @@ using StandIn;
 
 namespace Android.Bluetooth
 {
-    public enum State { Off = 10, TurningOn = 11, On = 12, TurningOff = 13 }
+    public enum State { Off = 10, On = 12 }
     public enum ProfileState { Disconnected = 0, Connecting = 1, Connected = 2, Disconnecting = 3 }
     public enum ProfileType { Gatt = 7 }
     public enum GattStatus { Success = 0 }
     public enum GattWriteType { NoResponse = 1, Default = 2 }
     public enum GattServiceType { Primary = 0 }
-    [Flags] public enum GattProperty { Read = 2, WriteNoResponse = 4, Write = 8, Notify = 16 }
-    [Flags] public enum GattPermission { Read = 1, Write = 16 }
+    [Flags] public enum GattProperty { Write = 8, Notify = 16 }
+    [Flags] public enum GattPermission { Write = 16 }
 
     public class BluetoothManager
     {

@@ -130,9 +130,8 @@ namespace Android.Content
 
     public class ComponentName
     {
-        public ComponentName(string pkg, string cls) { PackageName = pkg; ClassName = cls; }
+        public ComponentName(string pkg, string cls) { ClassName = cls; }
 
-        public string PackageName { get; }
         public string ClassName { get; }
     }
 

@@ -22,7 +22,7 @@ namespace StandIn
     public static class Phone
     {
         /// <summary>The device's Android version (Build.VERSION.SdkInt).</summary>
-        public static BuildVersionCodes SdkInt = (BuildVersionCodes)33;
+        public static BuildVersionCodes SdkInt = BuildVersionCodes.Tiramisu;
 
         /// <summary>How the user answers the app's prompts (enable Bluetooth, permissions).</summary>
         public static bool UserAccepts = true;
@@ -55,7 +55,7 @@ namespace StandIn
             Application.Context.StartActivity(app.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true));
         }
 
-        /// <summary>Places a nearby advertiser; HEX-style raw advertising record.</summary>
+        /// <summary>Places a nearby advertiser with its raw advertising record.</summary>
         public static Peripheral Place(string name, string address, int rssi, byte[] record)
         {
             var peripheral = new Peripheral(name, address, rssi, record);
@@ -101,8 +101,8 @@ namespace StandIn
                 Device = new BluetoothDevice(this, name, address);
             }
 
-            public int Rssi { get; }
-            public byte[] Record { get; }
+            internal int Rssi { get; }
+            internal byte[] Record { get; }
             public List<BluetoothGattService> Services { get; } = new List<BluetoothGattService>();
             public List<byte[]> Received { get; } = new List<byte[]>();
 
