@@ -21,6 +21,7 @@ namespace TelveVia.App.Droid
         {
             base.OnCreate(bundle);
             var domain = AppDomain.CurrentDomain;
+            domain.UnhandledException -= HandleExceptions;
             domain.UnhandledException += HandleExceptions;
 
             Window.AddFlags(WindowManagerFlags.DismissKeyguard);
@@ -38,7 +39,7 @@ namespace TelveVia.App.Droid
             }
         }
 
-        private void HandleExceptions(object sender, UnhandledExceptionEventArgs e)
+        private static void HandleExceptions(object sender, UnhandledExceptionEventArgs e)
         {
             Console.WriteLine(e.ExceptionObject);
             Debugger.Break();

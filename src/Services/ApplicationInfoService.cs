@@ -8,6 +8,7 @@ using Android.Content;
 using Android.Runtime;
 using Android.App;
 using Xamarin.Essentials;
+using DeviceInfo = Lannoto.ObjectModel.Models.DeviceInfo;
 
 namespace TelveVia.App.Droid.Services
 {
@@ -47,8 +48,8 @@ namespace TelveVia.App.Droid.Services
                     DeviceModel = Build.Model,
                     DeviceUniqueIdentifier = Settings.Secure.GetString(context.ContentResolver, Settings.Secure.AndroidId),
                     DeviceMemory = memoryInfo.TotalMem / (1024 * 1024),
-                    OperatingSystemType = Environment.OSVersion.Platform.ToString(),
-                    OperatingSystemVersion = Environment.OSVersion.Version,
+                    OperatingSystemType = System.Environment.OSVersion.Platform.ToString(),
+                    OperatingSystemVersion = System.Environment.OSVersion.Version,
                     ResolutionWidth = displayMetrics.WidthPixels,
                     ResolutionHeight = displayMetrics.HeightPixels
                 };

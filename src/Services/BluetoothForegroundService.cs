@@ -79,8 +79,7 @@ namespace TelveVia.App.Droid.Services
         }
 
         /// <summary>
-        /// Each start command registers a new receiver and replaces btReceiver, so only the last
-        /// one is unregistered later.
+        /// Only the first start command registers the receiver; later ones reschedule the alarms.
         /// </summary>
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
@@ -92,15 +91,18 @@ namespace TelveVia.App.Droid.Services
                 var scanInterval = settingService.GetSetting<int>("UserSetting-ScanInterval") +
                     settingService.GetSetting<int>("UserSetting-IntervalBetweenScans");
 
-                btReceiver = new BtReceiver();
-                RegisterReceiver(btReceiver, new IntentFilter("PeriodicScanning"));
+                if (btReceiver == null)
+                {
+                    btReceiver = new BtReceiver();
+                    RegisterReceiver(btReceiver, new IntentFilter("PeriodicScanning"));
+                }
 
                 // Both alarms share this one PendingIntent, so the second call replaces the first.
                 PendingIntent pendingIntent = PendingIntent.GetBroadcast(this, 0,
                     new Intent("PeriodicScanning"), PendingIntentFlags.Immutable);
                 AlarmManager? alarmManager = GetSystemService(Context.AlarmService) as AlarmManager;
-                alarmManager.SetAndAllowWhileIdle(AlarmType.RtcWakeup, scanInterval * 1000, pendingIntent);
-                alarmManager.SetRepeating(AlarmType.RtcWakeup, SystemClock.CurrentThreadTimeMillis(), scanInterval * 1000, pendingIntent);
+                alarmManager.SetAndAllowWhileIdle(AlarmType.RtcWakeup, Java.Lang.JavaSystem.CurrentTimeMillis() + scanInterval * 1000, pendingIntent);
+                alarmManager.SetRepeating(AlarmType.RtcWakeup, Java.Lang.JavaSystem.CurrentTimeMillis(), scanInterval * 1000, pendingIntent);
             }
             catch (Exception ex)
             {
@@ -119,6 +121,7 @@ namespace TelveVia.App.Droid.Services
                 bluetoothScannerService.StopBeaconScanning();
                 // Unregistering throws if no receiver was registered; here the catch hides that.
                 UnregisterReceiver(btReceiver);
+                btReceiver = null;
                 this.StopSelf();
             }
             catch (Exception)
@@ -130,9 +133,10 @@ namespace TelveVia.App.Droid.Services
         {
             var bluetoothScannerService = Startup.ServiceProvider.GetRequiredService<IBluetoothOrchestratorService>();
             bluetoothScannerService.StopBeaconScanning();
-            // Throws if OnStartCommand never registered btReceiver, in which case base.OnDestroy
-            // is never reached.
-            UnregisterReceiver(btReceiver);
+            // btReceiver is null when no start command registered it or StopBluetoothScanner
+            // already unregistered it.
+            if (btReceiver != null)
+                UnregisterReceiver(btReceiver);
             this.StopSelf();
             base.OnDestroy();
 

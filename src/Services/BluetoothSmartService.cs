@@ -64,6 +64,7 @@ using Xamarin.Forms;
         static readonly int REQUEST_ENABLE_BT = 1;
         private bool IsWaitingForResult;
         private TaskCompletionSource<bool> _enableAdapterTaskCompletionSource;
+        private TaskCompletionSource<bool> _writeTaskCompletionSource;
 
         public Dictionary<string, BluetoothClientModel> VisibleClients { get; }
 
@@ -465,8 +466,10 @@ using Xamarin.Forms;
                         _adapter.BluetoothLeScanner?.StopScan(this);
                     IsScanning = false;
                     // Stopping forgets every visible client and every GATT handle, so clients
-                    // connected before this call can no longer be read, written or disconnected
-                    // through this service.
+                    // connected before this call are disconnected first; the disconnect callback
+                    // closes their handles.
+                    foreach (BluetoothGatt gatt in _gattClients.Values)
+                        gatt.Disconnect();
                     VisibleClients.Clear();
                     _gattClients.Clear();
                 }
@@ -671,10 +674,13 @@ using Xamarin.Forms;
                 if (counter > 0)
                     await Task.Delay(20);
                 // Skip/Take yields the chunk at offset counter*20; the last chunk may be shorter
-                // than 20 bytes.
+                // than 20 bytes. Each chunk waits for the previous write to complete, and a chunk
+                // that is refused or fails ends the write with false.
                 var packet = value.Skip(counter * 20).Take(20).ToArray();
                 characteristic.SetValue(packet);
-                _gattClients[clientModel.Identifier].WriteCharacteristic(characteristic);
+                _writeTaskCompletionSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                if (!_gattClients[clientModel.Identifier].WriteCharacteristic(characteristic) || !await _writeTaskCompletionSource.Task)
+                    return false;
             }
 
             return true;
@@ -715,12 +721,16 @@ using Xamarin.Forms;
             if (peripheral == null || service == null || characteristic == null || !_gattClients.ContainsKey(clientModel.Identifier))
                 return Task.FromResult(false);
 
-            // This sets only the local notification flag; the model flag is updated whatever the
-            // result.
-            _gattClients[clientModel.Identifier].SetCharacteristicNotification(characteristic, subscribe);
+            // The local notification flag is set and the client configuration descriptor is
+            // written, so the remote device sends or stops its notifications; the model flag is
+            // updated whatever the result.
+            bool result = _gattClients[clientModel.Identifier].SetCharacteristicNotification(characteristic, subscribe);
+            BluetoothGattDescriptor descriptor = characteristic.GetDescriptor(Java.Util.UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
+            result = result && descriptor != null && descriptor.SetValue((subscribe ? BluetoothGattDescriptor.EnableNotificationValue : BluetoothGattDescriptor.DisableNotificationValue).ToArray())
+                && _gattClients[clientModel.Identifier].WriteDescriptor(descriptor);
             characteristicModel.NotificationSubscribed = subscribe;
 
-            return Task.FromResult(true);
+            return Task.FromResult(result);
         }
 
         public Task<bool> SetSingleDeviceMode(BluetoothClientModel clientModel)
@@ -771,8 +781,10 @@ using Xamarin.Forms;
                         case ProfileState.Disconnected:
                         {
                             // The handle is closed before the parent handles the disconnect, so
-                            // the parent must not use it for GATT operations.
+                            // the parent must not use it for GATT operations. A write waiting for
+                            // its completion fails.
                             gatt.Close();
+                            _parent._writeTaskCompletionSource?.TrySetResult(false);
                             _parent.HandleGattDisconnectedEvent(gatt);
                             break;
                         }
@@ -781,6 +793,12 @@ using Xamarin.Forms;
                             break;
                         }
                 }
+            }
+
+            public override void OnCharacteristicWrite(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status)
+            {
+                base.OnCharacteristicWrite(gatt, characteristic, status);
+                _parent._writeTaskCompletionSource?.TrySetResult(status == GattStatus.Success);
             }
 
             public override void OnCharacteristicChanged(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic)
@@ -829,8 +847,10 @@ using Xamarin.Forms;
 
                 lock (_parent._syncObj)
                 {
-                    // The indexer throws if the client was removed, for instance by a scan stop,
-                    // before discovery finished.
+                    // The client may have been removed, for instance by a scan stop, before
+                    // discovery finished.
+                    if (!_parent.VisibleClients.ContainsKey(peripheralIdentifier))
+                        return;
                     clientModel = _parent.VisibleClients[peripheralIdentifier];
 
                     foreach (var service in gatt.Services)

@@ -13,8 +13,7 @@ namespace TelveVia.App.Droid.Services
     public class BtReceiver : BroadcastReceiver
     {
         /// <summary>
-        /// Each broadcast starts a new HandlerThread that is never quit, so threads build up with
-        /// every alarm.
+        /// Each broadcast starts a new HandlerThread, which quits once its scan has ended.
         /// </summary>
         public override void OnReceive(Context context, Intent intent)
         {
@@ -27,10 +26,18 @@ namespace TelveVia.App.Droid.Services
             Looper? looper = handlerThread.Looper;
             Handler? handler = new Handler(looper);
             // The lambda is async, so the Handler returns at the first await and the rest of the
-            // scan runs on its continuation rather than on the handler thread.
+            // scan runs on its continuation rather than on the handler thread. A failed scan must
+            // not escape the async lambda, where it would end the process.
             handler.Post(async () =>
             {
-                await Startup.ServiceProvider.GetRequiredService<IBluetoothScannerService>().Scan();
+                try
+                {
+                    await Startup.ServiceProvider.GetRequiredService<IBluetoothScannerService>().Scan();
+                }
+                catch (Exception)
+                {
+                }
+                handlerThread.QuitSafely();
             });
         }
     }

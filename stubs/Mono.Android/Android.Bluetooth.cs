@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Android.Bluetooth.LE;
 using Android.Content;
 using StandIn;
@@ -17,6 +18,7 @@ namespace Android.Bluetooth
     public enum GattServiceType { Primary = 0 }
     [Flags] public enum GattProperty { Write = 8, Notify = 16 }
     [Flags] public enum GattPermission { Write = 16 }
+    [Flags] public enum GattDescriptorPermission { Write = 16 }
 
     public class BluetoothManager
     {
@@ -85,8 +87,13 @@ namespace Android.Bluetooth
 
     public class BluetoothGatt
     {
+        /// <summary>The time a peripheral takes to acknowledge a write.</summary>
+        const int ConnectionInterval = 50;
+
         internal readonly BluetoothGattCallback Callback;
-        internal readonly HashSet<BluetoothGattCharacteristic> Notifying = new HashSet<BluetoothGattCharacteristic>();
+        /// <summary>Notifying: the app asked for the characteristic's notifications; Subscribed: the peripheral sends them.</summary>
+        internal readonly HashSet<BluetoothGattCharacteristic> Notifying = new HashSet<BluetoothGattCharacteristic>(), Subscribed = new HashSet<BluetoothGattCharacteristic>();
+        bool writing;
 
         internal BluetoothGatt(BluetoothDevice device, BluetoothGattCallback callback)
         {
@@ -103,11 +110,33 @@ namespace Android.Bluetooth
             return true;
         }
 
-        /// <summary>The peripheral receives the characteristic's value as one packet.</summary>
+        /// <summary>
+        /// The peripheral receives the characteristic's value as one packet and acknowledges it a connection interval
+        /// later; until then a further write is refused.
+        /// </summary>
         public bool WriteCharacteristic(BluetoothGattCharacteristic characteristic)
         {
             lock (Device.Peripheral.Received)
+            {
+                if (writing)
+                    return false;
+                writing = true;
                 Device.Peripheral.Received.Add(characteristic.GetValue().ToArray());
+            }
+            Task.Delay(ConnectionInterval).ContinueWith(_ => Phone.BluetoothLooper.Post(() =>
+            {
+                lock (Device.Peripheral.Received)
+                    writing = false;
+                Callback.OnCharacteristicWrite(this, characteristic, GattStatus.Success);
+            }));
+            return true;
+        }
+
+        /// <summary>Writing a characteristic's client configuration turns the peripheral's notifications on or off.</summary>
+        public bool WriteDescriptor(BluetoothGattDescriptor descriptor)
+        {
+            lock (Device.Peripheral.Connections)
+                _ = descriptor.Value[0] == 1 ? Subscribed.Add(descriptor.Characteristic) : Subscribed.Remove(descriptor.Characteristic);
             return true;
         }
 
@@ -141,6 +170,7 @@ namespace Android.Bluetooth
         public virtual void OnConnectionStateChange(BluetoothGatt gatt, GattStatus status, ProfileState newState) { }
         public virtual void OnServicesDiscovered(BluetoothGatt gatt, GattStatus status) { }
         public virtual void OnCharacteristicChanged(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic) { }
+        public virtual void OnCharacteristicWrite(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status) { }
     }
 
     public class BluetoothGattService
@@ -161,6 +191,7 @@ namespace Android.Bluetooth
     public class BluetoothGattCharacteristic
     {
         byte[] value;
+        readonly List<BluetoothGattDescriptor> descriptors = new List<BluetoothGattDescriptor>();
 
         public BluetoothGattCharacteristic(Java.Util.UUID uuid, GattProperty properties, GattPermission permissions) { Uuid = uuid; }
 
@@ -175,6 +206,34 @@ namespace Android.Bluetooth
         }
 
         public byte[] GetValue() => value;
+
+        public bool AddDescriptor(BluetoothGattDescriptor descriptor)
+        {
+            descriptor.Characteristic = this;
+            descriptors.Add(descriptor);
+            return true;
+        }
+
+        public BluetoothGattDescriptor GetDescriptor(Java.Util.UUID uuid) => descriptors.FirstOrDefault(d => d.Uuid.Equals(uuid));
+    }
+
+    public class BluetoothGattDescriptor
+    {
+        public static IList<byte> EnableNotificationValue { get; } = new byte[] { 1, 0 };
+        public static IList<byte> DisableNotificationValue { get; } = new byte[] { 0, 0 };
+
+        internal byte[] Value;
+
+        public BluetoothGattDescriptor(Java.Util.UUID uuid, GattDescriptorPermission permissions) { Uuid = uuid; }
+
+        public Java.Util.UUID Uuid { get; }
+        internal BluetoothGattCharacteristic Characteristic { get; set; }
+
+        public bool SetValue(byte[] value)
+        {
+            Value = value;
+            return true;
+        }
     }
 }
 

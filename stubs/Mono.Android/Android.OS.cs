@@ -1,4 +1,4 @@
-// Stand-in of Mono.Android's Android.OS, Android.Views, Android.Runtime, Android.Net and of Java.Util: loopers with
+// Stand-in of Mono.Android's Android.OS, Android.Views, Android.Runtime, Android.Net and of Java.Lang and Java.Util: loopers with
 // real message queues, device facts of the stand-in phone (StandIn.Phone).
 using System;
 using System.Collections.Concurrent;
@@ -30,18 +30,26 @@ namespace Android.OS
     /// <summary>A thread that runs the messages posted to it, one at a time, in order.</summary>
     public sealed class Looper
     {
+        /// <summary>How many looper threads are running.</summary>
+        internal static int Running;
+
         readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
 
         internal Looper(string name)
         {
+            Interlocked.Increment(ref Running);
             new Thread(() =>
             {
                 foreach (var message in queue.GetConsumingEnumerable())
                     message();
+                Interlocked.Decrement(ref Running);
             }) { Name = name, IsBackground = true }.Start();
         }
 
         internal void Post(Action message) => queue.Add(message);
+
+        /// <summary>Runs the messages already posted, then ends the thread.</summary>
+        internal void QuitSafely() => queue.CompleteAdding();
     }
 
     public class Handler
@@ -66,11 +74,12 @@ namespace Android.OS
         public Looper Looper { get; private set; }
 
         public void Start() => Looper = new Looper(name);
-    }
 
-    public static class SystemClock
-    {
-        public static long CurrentThreadTimeMillis() => (long)System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime.TotalMilliseconds;
+        public bool QuitSafely()
+        {
+            Looper.QuitSafely();
+            return true;
+        }
     }
 
     public static class Process
@@ -134,6 +143,14 @@ namespace Android.Net
     public class Uri { }
 }
 
+namespace Java.Lang
+{
+    public static class JavaSystem
+    {
+        public static long CurrentTimeMillis() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+    }
+}
+
 namespace Java.Util
 {
     public sealed class UUID
@@ -146,6 +163,9 @@ namespace Java.Util
 
         public long MostSignificantBits { get; }
         public long LeastSignificantBits { get; }
+
+        public override bool Equals(object obj) => obj is UUID other && other.MostSignificantBits == MostSignificantBits && other.LeastSignificantBits == LeastSignificantBits;
+        public override int GetHashCode() => HashCode.Combine(MostSignificantBits, LeastSignificantBits);
 
         public static UUID FromString(string name)
         {

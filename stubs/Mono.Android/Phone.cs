@@ -14,7 +14,7 @@ using Android.Bluetooth;
 using Android.Content;
 using Android.OS;
 
-// The tests count the receivers that the app has registered.
+// The tests count the receivers that the app has registered and the running loopers, and post to the Bluetooth looper.
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TelveVia.App.Droid.Tests")]
 
 namespace StandIn
@@ -111,7 +111,7 @@ namespace StandIn
             {
                 characteristic.SetValue(value);
                 lock (Connections)
-                    foreach (var gatt in Connections.Where(g => g.Notifying.Contains(characteristic)))
+                    foreach (var gatt in Connections.Where(g => g.Notifying.Contains(characteristic) && g.Subscribed.Contains(characteristic)))
                         BluetoothLooper.Post(() => gatt.Callback.OnCharacteristicChanged(gatt, characteristic));
             }
         }

@@ -37,6 +37,7 @@ namespace TelveVia.App.Droid.Tests
             Beacon = Phone.Place("G5", BeaconAddress, -61, Convert.FromHexString("0201060309473505FF4C000215"));
             var service = new BluetoothGattService(HeartRate, GattServiceType.Primary);
             Characteristic = new BluetoothGattCharacteristic(UUID.FromString("00002a37-0000-1000-8000-00805f9b34fb"), GattProperty.Write | GattProperty.Notify, GattPermission.Write);
+            Characteristic.AddDescriptor(new BluetoothGattDescriptor(UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"), GattDescriptorPermission.Write));
             service.AddCharacteristic(Characteristic);
             Beacon.Services.Add(service);
             Phone.Place("G5", "C4:7C:8D:6A:11:02", -70, Convert.FromHexString("02010603094735"));

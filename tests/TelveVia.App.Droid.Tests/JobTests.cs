@@ -58,6 +58,8 @@ namespace TelveVia.App.Droid.Tests
             Assert.DoesNotContain("C4:7C:8D:6A:11:03", app.Output);
             // UserSetting-ScanInterval + UserSetting-IntervalBetweenScans = 1 + 2 s.
             Assert.InRange((times[1] - times[0]).TotalSeconds, 2.4, 3.6);
+            // Each alarm's scan thread ends with its scan; the main and Bluetooth loopers stay.
+            WaitUntil(() => Looper.Running == 2, 2);
         }
 
         [Fact]
@@ -66,7 +68,11 @@ namespace TelveVia.App.Droid.Tests
             app.StartTracking();
             Get<IBluetoothQueueHelperService>().StartService();
             Thread.Sleep(500);
+            Assert.Equal(1, ScanReceivers);
 
+            // A further start command keeps the one receiver.
+            MainActivity.AppContext.StartForegroundService(new Intent(MainActivity.AppContext, typeof(BluetoothForegroundService)));
+            Thread.Sleep(500);
             Assert.Equal(1, ScanReceivers);
         }
 
@@ -79,6 +85,11 @@ namespace TelveVia.App.Droid.Tests
 
             WaitUntil(() => !TrackingRuns && ScanReceivers == 0);
             Assert.False(Smart.IsScanning);
+
+            // The service stopping itself unregisters its receiver once.
+            app.StartTracking();
+            ((BluetoothForegroundService)Phone.Services[typeof(BluetoothForegroundService)]).StopBluetoothScanner();
+            WaitUntil(() => !TrackingRuns && ScanReceivers == 0);
         }
 
         [Fact]
@@ -186,6 +197,32 @@ namespace TelveVia.App.Droid.Tests
                 MessagingCenter.Unsubscribe<BluetoothClientModel>(this, "DEVICE_DISCONNECTED");
                 Smart.StopScanning();
             }
+        }
+
+        [Fact]
+        public async Task Gatt_AScanStoppedWhileConnectedDisconnectsAndTheEndingDiscoveryFindsNoClient()
+        {
+            app.Quiet();
+            await Smart.StartScanning();
+            WaitUntil(() => Smart.VisibleClients.ContainsKey(BeaconAddress));
+            var client = Smart.VisibleClients[BeaconAddress];
+            var done = new ManualResetEventSlim();
+
+            // Posted to the Bluetooth thread, so the scan starts and stops after the connection and before discovery ends.
+            Phone.BluetoothLooper.Post(() =>
+            {
+                _ = Smart.ConnectToClient(client);
+                Phone.BluetoothLooper.Post(() =>
+                {
+                    _ = Smart.StartScanning();
+                    Smart.StopScanning();
+                    Phone.BluetoothLooper.Post(done.Set);
+                });
+            });
+
+            Assert.True(done.Wait(TimeSpan.FromSeconds(5)));
+            lock (app.Beacon.Connections)
+                Assert.Empty(app.Beacon.Connections);
         }
 
         [Theory]

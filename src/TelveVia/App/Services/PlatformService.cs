@@ -194,7 +194,7 @@ namespace TelveVia.App.Services
         /// </summary>
         public void InitializeMainThread()
         {
-            MainThreadId = Environment.CurrentManagedThreadId;
+            MainThreadId = System.Environment.CurrentManagedThreadId;
         }
 
         public int MainThreadId { get; private set; }
@@ -202,6 +202,6 @@ namespace TelveVia.App.Services
         /// <summary>
         /// True only on the thread recorded by InitializeMainThread.
         /// </summary>
-        public bool IsOnMainThread => Environment.CurrentManagedThreadId == MainThreadId;
+        public bool IsOnMainThread => System.Environment.CurrentManagedThreadId == MainThreadId;
     }
 }
