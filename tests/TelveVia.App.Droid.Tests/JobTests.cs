@@ -108,7 +108,7 @@ namespace TelveVia.App.Droid.Tests
                 Assert.Equal(new byte[] { 0x4C, 0x00, 0x02, 0x15 }, Smart.VisibleClients[BeaconAddress].ManufacturerSpecificBytes);
 
                 await Smart.SetSingleDeviceMode(new BluetoothClientModel { Identifier = "C4:7C:8D:6A:11:03" });
-                WaitUntil(() => Smart.VisibleClients.ContainsKey("C4:7C:8D:6A:11:03"));
+                WaitUntil(() => { lock (discovered) return discovered.Contains("C4:7C:8D:6A:11:03"); });
             }
             finally
             {
