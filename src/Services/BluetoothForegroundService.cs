@@ -37,7 +37,7 @@ namespace TelveVia.App.Droid.Services
             {
                 // From API 26 a notification must belong to a channel, so the channel is created
                 // before the notification is built.
-                if ((int)Build.VERSION.SdkInt >= 26)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
                     NotificationChannel notificationChannel = new NotificationChannel("CYVINIA-General", "CYVINIA-Channel", NotificationImportance.Low);
                     NotificationManager? notificationManager = (NotificationManager)GetSystemService(Context.NotificationService);

@@ -40,7 +40,7 @@ namespace TelveVia.App.Droid.Services
                 }
 
                 // service is not running
-                if ((int)Build.VERSION.SdkInt >= 26)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
                     context.StartForegroundService(intent);
                 }

@@ -105,7 +105,7 @@ using Xamarin.Forms;
                 return;
             }
             
-            _manager = (BluetoothManager) Android.App.Application.Context.GetSystemService("bluetooth");
+            _manager = (BluetoothManager) Android.App.Application.Context.GetSystemService(Context.BluetoothService);
             _adapter = _manager.Adapter;
             _scanner = _manager.Adapter.BluetoothLeScanner;
             _stateReceiver = new BluetoothAdapterStateReceiver(StateUpdated);
@@ -143,7 +143,7 @@ using Xamarin.Forms;
         {
             try
             {
-                return (int) Build.VERSION.SdkInt >= 21 && Android.App.Application.Context.PackageManager.HasSystemFeature(PackageManager.FeatureBluetoothLe) && _adapter != null;
+                return Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop && Android.App.Application.Context.PackageManager.HasSystemFeature(PackageManager.FeatureBluetoothLe) && _adapter != null;
             }
             catch (Exception)
             {

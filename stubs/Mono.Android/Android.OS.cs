@@ -7,7 +7,7 @@ using StandIn;
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { S = 31, Tiramisu = 33 }
+    public enum BuildVersionCodes { Lollipop = 21, O = 26, S = 31, Tiramisu = 33 }
     public enum ThreadPriority { Background = 10 }
 
     public class Bundle { }
