@@ -18,7 +18,7 @@ using TelveVia.App.Interfaces;
 using TelveVia.App.Models;
 using Xamarin.Forms;
 
-     namespace TelveVia.App.Droid.Services
+namespace TelveVia.App.Droid.Services
 {
     public class BluetoothSmartService : ScanCallback, IBluetoothSmartService
     {
@@ -118,10 +118,10 @@ using Xamarin.Forms;
             
             // Completes the enable prompt started by RequestBtEnable when the activity result is
             // forwarded through MessagingCenter.
-            MessagingCenter.Subscribe<ActivityResult>(this, "ON_ACTIVITY_RESULT", Callback, null);
+            MessagingCenter.Subscribe<ActivityResult>(this, "ON_ACTIVITY_RESULT", OnActivityResult, null);
         }
 
-        private void Callback(ActivityResult activityResult)
+        private void OnActivityResult(ActivityResult activityResult)
         {
             // Only the enable-Bluetooth request is handled, and only while RequestBtEnable is
             // waiting. Any result, including a refusal, completes the wait with true, and
@@ -277,18 +277,18 @@ using Xamarin.Forms;
 
         public async void HandleGattDisconnectedEvent(BluetoothGatt gatt)
         {
-            string indentifier = gatt.Device.Address;
+            string identifier = gatt.Device.Address;
             BluetoothClientModel clientModel = null;
             lock (_syncObj)
             {
                 // A disconnect for an unknown device only closes the handle. The callback has
                 // already closed it, so this closes it a second time.
-                if (!VisibleClients.ContainsKey(indentifier))
+                if (!VisibleClients.ContainsKey(identifier))
                 {
                     gatt.Close();
                     return;
                 }
-                clientModel = VisibleClients[indentifier];
+                clientModel = VisibleClients[identifier];
             }
             await DisconnectFromClient(clientModel);
         }
@@ -910,10 +910,9 @@ using Xamarin.Forms;
             // formatted "180D" with no leading zeros ("2A37" stays "2A37", 0x0F would be "F").
             // Service and characteristic models are matched by this string, so two UUIDs sharing
             // these 16 bits collide.
-            long nsbThirtyTwo = uuid.MostSignificantBits >> 32;
-            ushort nativeUint16 = (ushort)nsbThirtyTwo;
-            string test = nativeUint16.ToString("X");
-            return test;
+            long highBits = uuid.MostSignificantBits >> 32;
+            ushort shortUuid = (ushort)highBits;
+            return shortUuid.ToString("X");
         }
 
 
