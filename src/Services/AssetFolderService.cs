@@ -23,11 +23,8 @@ namespace TelveVia.App.Droid.Services
             {
                 // Relies on MainActivity.AppContext being set before this is called.
                 var stream = MainActivity.AppContext.Assets.Open(fileName);
-                var fileData = string.Empty;
                 using (var sr = new StreamReader(stream))
-                    fileData = sr.ReadToEnd();
-
-                return fileData;
+                    return sr.ReadToEnd();
             }
             catch (Exception)
             {

@@ -551,7 +551,7 @@ namespace TelveVia.App.Droid.Services
                             VisibleClients.Add(client.Identifier, client);
                         // The returned handle is not stored; it is kept only when the connected
                         // callback registers it in _gattClients.
-                        BluetoothGatt gattClient = device.ConnectGatt(Android.App.Application.Context, false, _gattCallback);
+                        device.ConnectGatt(Android.App.Application.Context, false, _gattCallback);
                         client.IsConnecting = true;
                         client.LastConnectionAttempt = DateTime.Now;
 
@@ -695,20 +695,8 @@ namespace TelveVia.App.Droid.Services
             if (peripheral == null || service == null || characteristic == null || !_gattClients.ContainsKey(clientModel.Identifier))
                 return Task.FromResult(false);
 
-            // The read is asynchronous, so the value read back right away is the cached one, not
-            // the new reading; true only means the request was issued.
-            var valueBefore = characteristic.GetValue();
+            // The read is asynchronous; true only means the request was issued.
             _gattClients[clientModel.Identifier].ReadCharacteristic(characteristic);
-            var valueAfter = characteristic.GetValue();
-
-            if (valueBefore != null)
-            {
-                string str = valueBefore.ToArray().Aggregate<byte, string>("", (current, byteValue) => current + byteValue.ToString("X") + " ");
-            }
-            if (valueAfter != null)
-            {
-                string str2 = valueAfter.ToArray().Aggregate<byte, string>("", (current, byteValue) => current + byteValue.ToString("X") + " ");
-            }
             return Task.FromResult(true);
         }
 
@@ -841,7 +829,6 @@ namespace TelveVia.App.Droid.Services
                 base.OnServicesDiscovered(gatt, status);
 
                 string peripheralIdentifier = gatt.Device.Address;
-                BluetoothDevice peripheral = gatt.Device;
 
                 BluetoothClientModel clientModel = null;
 
