@@ -18,11 +18,11 @@ using static TelveVia.App.Droid.Tests.AppFixture;
 namespace TelveVia.App.Droid.Tests
 {
     [Collection("app")]
-    public class JobTests
+    public class AppTests
     {
         readonly AppFixture app;
 
-        public JobTests(AppFixture app)
+        public AppTests(AppFixture app)
         {
             this.app = app;
         }
